@@ -1,0 +1,124 @@
+using System.Diagnostics;
+using System.Net.Sockets;
+using System.Runtime.CompilerServices;
+using System.Xml.Linq;
+using Xunit;
+
+// Runs WebEcs as its users do: the website stand-in on a data folder made here, then
+// "mono WebEcs.exe Key=Value ..." in a fresh working folder, and reads its four files.
+public class WebEcsTests : IDisposable
+{
+    static readonly string Root = Path.GetFullPath(Path.Combine(SourceFile(), "..", ".."));
+    static readonly string Program = Path.Combine(Root, "src", "bin", "Debug", "net48", "WebEcs.exe");
+    readonly string data = NewFolder(), work = NewFolder();
+    Process site;
+
+    static string SourceFile([CallerFilePath] string file = "") => file;
+
+    static string NewFolder() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "webecs-" + Guid.NewGuid().ToString("N"))).FullName;
+
+    // outbox: lines "file type MM/dd/yyyy status"; each file is written with its line as content.
+    void StartSite(string accounts, string outbox = "")
+    {
+        File.WriteAllText(Path.Combine(data, "accounts.txt"), accounts);
+        File.WriteAllText(Path.Combine(data, "outbox.txt"), outbox);
+        Directory.CreateDirectory(Path.Combine(data, "outbox"));
+        foreach (string line in outbox.Split('\n', StringSplitOptions.RemoveEmptyEntries))
+        {
+            File.WriteAllText(Path.Combine(data, "outbox", line.Split(' ')[0]), line);
+        }
+        site = Process.Start(new ProcessStartInfo("dotnet", $"\"{Path.Combine(Root, "stubs", "site", "bin", "Debug", "net10.0", "site.dll")}\" \"{data}\"") { RedirectStandardOutput = true });
+        site.BeginOutputReadLine();
+        for (int attempt = 0; attempt < 150; attempt++)
+        {
+            try
+            {
+                new TcpClient("127.0.0.1", 5180).Dispose();
+                return;
+            }
+            catch (SocketException)
+            {
+                Thread.Sleep(200);
+            }
+        }
+    }
+
+    // RunMode=1 comes first, so that a RunMode given in arguments takes its place.
+    Process Start(string arguments, string program = null) =>
+        Process.Start(new ProcessStartInfo("mono", $"\"{program ?? Program}\" RunMode=1 {arguments}") { WorkingDirectory = work });
+
+    string Run(string arguments, string program = null)
+    {
+        using Process process = Start(arguments, program);
+        if (!process.WaitForExit(120000))
+        {
+            process.Kill();
+            Assert.Fail("WebEcs did not end by itself");
+        }
+        return Read("WebEcsCapture.txt");
+    }
+
+    string Read(string file) => File.Exists(Path.Combine(work, file)) ? File.ReadAllText(Path.Combine(work, file)) : "";
+
+    string[] Files(string folder) => Directory.GetFiles(Path.Combine(work, folder)).Select(Path.GetFileName).Order().ToArray();
+
+    public void Dispose()
+    {
+        if (site != null)
+        {
+            site.Kill();
+            site.WaitForExit();
+        }
+    }
+
+    [Fact]
+    public void LogsInToTestingUrlAndProductionUrl()
+    {
+        StartSite("billing secret\n");
+        string capture = Run("TransmitMode=D UserName=billing Password=secret");
+        Assert.Contains("Running in Testing Mode", capture);
+        Assert.Contains("Setting the login edit box 'txtUserName' with user name 'billing'", capture);
+        Assert.Contains("Setting the password edit box 'txtPassword' with the password", capture);
+        Assert.Contains("Clicking the login button 'btnLogin'", capture);
+        Assert.Contains("Login was successful", capture);
+        Assert.Equal("", Read("WebEcsError.txt"));
+
+        // Production mode goes to the script's Url: a copy of the program whose Url is this machine's site.
+        string copy = NewFolder();
+        foreach (string file in Directory.GetFiles(Path.GetDirectoryName(Program)))
+        {
+            File.Copy(file, Path.Combine(copy, Path.GetFileName(file)));
+        }
+        XDocument script = XDocument.Load(Path.Combine(copy, "WebScript.xml"));
+        script.Root.Element("Url").Value = script.Root.Element("TestingUrl").Value;
+        script.Save(Path.Combine(copy, "WebScript.xml"));
+        capture = Run("TransmitMode=D UserName=billing Password=secret RunMode=0", Path.Combine(copy, "WebEcs.exe"));
+        Assert.Contains("Running in Production Mode", capture);
+        Assert.Contains("Login was successful", capture);
+    }
+
+    [Fact]
+    public void RefusedLoginsEndWithLoginError()
+    {
+        StartSite("billing secret\n");
+        Run("TransmitMode=D UserName=billing Password=wrong");
+        Assert.Equal("ErrorCode=5\nErrorMessage=Login failed, Invalid username and/or password!\n", Read("WebEcsError.txt"));
+        Run("TransmitMode=D UserName=billing Password=");
+        Assert.Equal("ErrorCode=5\nErrorMessage=Login failed, password was seen as blank!\n", Read("WebEcsError.txt"));
+        Run("TransmitMode=D UserName= Password=secret");
+        Assert.Equal("ErrorCode=5\nErrorMessage=Login failed, validation error!\n", Read("WebEcsError.txt"));
+    }
+
+    [Fact]
+    public void UnreachableSiteWritesUrlAccessError()
+    {
+        using Process process = Start("TransmitMode=D UserName=billing Password=secret");
+        for (int wait = 0; wait < 600 && !Read("WebEcsError.txt").Contains("ErrorMessage"); wait++)
+        {
+            Thread.Sleep(100);
+        }
+        process.Kill();
+        Assert.StartsWith("ErrorCode=3\n", Read("WebEcsError.txt"));
+        Assert.Contains("The URL could not be retrieved", Read("WebEcsActivity.txt"));
+    }
+}
