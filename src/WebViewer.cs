@@ -728,6 +728,7 @@ namespace WebEcs
             AutoScaleMode = AutoScaleMode.Font;
             ClientSize = new Size(0x337, 0x25a);
             Controls.Add(webBrowser);
+            Controls.Add(uploadButton);
             Controls.Add(downloadButton);
             Controls.Add(exitButton);
             Name = "WebViewer";

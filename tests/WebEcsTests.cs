@@ -121,4 +121,23 @@ public class WebEcsTests : IDisposable
         Assert.StartsWith("ErrorCode=3\n", Read("WebEcsError.txt"));
         Assert.Contains("The URL could not be retrieved", Read("WebEcsActivity.txt"));
     }
+
+    [Fact]
+    public void UploadsFiveClaimFilesAndKeepsTrackingNumber()
+    {
+        StartSite("billing secret\n");
+        Directory.CreateDirectory(Path.Combine(work, "upload"));
+        string[] claims = Enumerable.Range(1, 6).Select(n => $"claim{n}.ecs").ToArray();
+        foreach (string claim in claims)
+        {
+            File.WriteAllText(Path.Combine(work, "upload", claim), "ISA*" + claim);
+        }
+        Run("TransmitMode=U UserName=billing Password=secret");
+        string batch = Assert.Single(Directory.GetDirectories(Path.Combine(data, "inbox")));
+        string[] sent = Directory.GetFiles(batch).Select(Path.GetFileName).Order().ToArray();
+        Assert.Equal(5, sent.Length);
+        Assert.Equal("ISA*" + sent[0], File.ReadAllText(Path.Combine(batch, sent[0])));
+        Assert.Equal(claims, sent.Concat(Files("upload")).Order());
+        Assert.Equal($"TrackingNumber={Path.GetFileName(batch)}\nFilesUploaded=5\nFilesDownloaded=0\n", Read("WebEcsStatus.txt"));
+    }
 }
