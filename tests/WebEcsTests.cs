@@ -140,4 +140,49 @@ public class WebEcsTests : IDisposable
         Assert.Equal(claims, sent.Concat(Files("upload")).Order());
         Assert.Equal($"TrackingNumber={Path.GetFileName(batch)}\nFilesUploaded=5\nFilesDownloaded=0\n", Read("WebEcsStatus.txt"));
     }
+
+    const string Outbox = "R1.999 999 12/01/2026 New\nR2.277 277CA 12/03/2026 New\nRA.835 835 12/02/2026 New\nOLD.999 999 11/20/2026 Downloaded\n";
+
+    [Fact]
+    public void DownloadsNewReportFilesThenLogsOff()
+    {
+        StartSite("billing secret\n", Outbox);
+        string capture = Run("TransmitMode=D UserName=billing Password=secret");
+        Assert.Equal(new[] { "R1.999", "R2.277" }, Files("download"));
+        Assert.Equal("R1.999 999 12/01/2026 New", File.ReadAllText(Path.Combine(work, "download", "R1.999")));
+        Assert.Equal("FilesUploaded=0\nFilesDownloaded=2\n", Read("WebEcsStatus.txt"));
+        Assert.Contains("Logging off from Medicaid Vermont Website", capture);
+
+        Run("TransmitMode=D UserName=billing Password=secret");
+        Assert.Empty(Files("download"));
+        Assert.Equal("FilesUploaded=0\nFilesDownloaded=0\n", Read("WebEcsStatus.txt"));
+    }
+
+    [Fact]
+    public void DownloadsFilesDatedInRangeWhetherNewOrNot()
+    {
+        StartSite("billing secret\n", Outbox);
+        Run("TransmitMode=D UserName=billing Password=secret DownloadFrom=11/19/2026 DownloadThru=12/01/2026");
+        Assert.Equal(new[] { "OLD.999", "R1.999" }, Files("download"));
+    }
+
+    [Fact]
+    public void DownloadsRemittanceFilesOnly()
+    {
+        StartSite("billing secret\n", Outbox);
+        Run("TransmitMode=R UserName=billing Password=secret");
+        Assert.Equal(new[] { "RA.835" }, Files("download"));
+    }
+
+    [Fact]
+    public void UploadsThenDownloadsInOneRun()
+    {
+        StartSite("billing secret\n", Outbox);
+        Directory.CreateDirectory(Path.Combine(work, "upload"));
+        File.WriteAllText(Path.Combine(work, "upload", "claim.ecs"), "ISA*");
+        Run("TransmitMode=UD UserName=billing Password=secret");
+        Assert.Equal("claim.ecs", Path.GetFileName(Directory.GetFiles(Path.Combine(data, "inbox"), "*", SearchOption.AllDirectories).Single()));
+        Assert.Equal(new[] { "R1.999", "R2.277" }, Files("download"));
+        Assert.Equal("TrackingNumber=0000000001\nFilesUploaded=1\nFilesDownloaded=2\n", Read("WebEcsStatus.txt"));
+    }
 }
