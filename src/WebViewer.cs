@@ -330,7 +330,7 @@ namespace WebEcs
                 main.WriteCaptureFile("Determining new password to use", 0);
                 if (main.sPassword.ToLower().StartsWith("norrimex"))
                 {
-                    passwordNumber = int.Parse(main.sPassword.Substring(6, 1));
+                    passwordNumber = int.Parse(main.sPassword.Substring(8, 1));
                     passwordNumber++;
                     if (passwordNumber > 9)
                     {

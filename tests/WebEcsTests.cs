@@ -123,6 +123,26 @@ public class WebEcsTests : IDisposable
     }
 
     [Fact]
+    public void ChangesExpiredPasswordAndGoesOn()
+    {
+        StartSite("old3 norrimex3 expired\nold9 norrimex9 expired\nother secret expired\n");
+        string capture = Run("TransmitMode=D UserName=old3 Password=norrimex3");
+        Assert.Contains("old3 norrimex4\n", File.ReadAllText(Path.Combine(data, "accounts.txt")));
+        Assert.Equal("PasswordChange=norrimex4\nFilesUploaded=0\nFilesDownloaded=0\n", Read("WebEcsStatus.txt"));
+        Assert.Contains("Clicking on the link 'Download Files'", capture);
+
+        Run("TransmitMode=D UserName=old9 Password=norrimex9");
+        Assert.StartsWith("PasswordChange=norrimex1\n", Read("WebEcsStatus.txt"));
+        Run("TransmitMode=D UserName=other Password=secret");
+        Assert.StartsWith("PasswordChange=norrimex1\n", Read("WebEcsStatus.txt"));
+
+        capture = Run("TransmitMode=D UserName=old3 Password=norrimex3 NewPassword=norrimex4");
+        Assert.Contains("Setting the password edit box 'txtPassword' with the new password", capture);
+        Assert.Contains("Login was successful", capture);
+        Assert.Equal("", Read("WebEcsError.txt"));
+    }
+
+    [Fact]
     public void UploadsFiveClaimFilesAndKeepsTrackingNumber()
     {
         StartSite("billing secret\n");
