@@ -52,7 +52,6 @@ namespace mshtml
         {
             HttpResponseMessage response = null;
             byte[] body = null;
-            string html;
             try
             {
                 Task.Run(async () =>
@@ -60,23 +59,23 @@ namespace mshtml
                     response = await client.SendAsync(request);
                     body = await response.Content.ReadAsByteArrayAsync();
                 }).Wait();
-                var disposition = response.Content.Headers.ContentDisposition;
-                if (disposition != null && disposition.DispositionType == "attachment")
-                {
-                    SaveFileDialog dialog = new SaveFileDialog { Title = "Save As", FileName = (disposition.FileName ?? disposition.FileNameStar).Trim('"') };
-                    if (dialog.ShowDialog(FindForm()) == DialogResult.OK)
-                    {
-                        File.WriteAllBytes(dialog.FileName, body);
-                    }
-                    Busy = false;
-                    return;
-                }
-                html = System.Text.Encoding.UTF8.GetString(body);
             }
             catch (Exception)
             {
-                html = "<html><body><h1>ERROR</h1><p>The requested URL could not be retrieved</p></body></html>";
+                // body stays null: the server could not be reached
             }
+            var disposition = (body == null) ? null : response.Content.Headers.ContentDisposition;
+            if (disposition != null && disposition.DispositionType == "attachment")
+            {
+                SaveFileDialog dialog = new SaveFileDialog { Title = "Save As", FileName = (disposition.FileName ?? disposition.FileNameStar).Trim('"') };
+                if (dialog.ShowDialog(FindForm()) == DialogResult.OK)
+                {
+                    File.WriteAllBytes(dialog.FileName, body);
+                }
+                Busy = false;
+                return;
+            }
+            string html = (body == null) ? "<html><body><h1>ERROR</h1><p>The requested URL could not be retrieved</p></body></html>" : System.Text.Encoding.UTF8.GetString(body);
             DomDocument = new HTMLDocument(this, html, request.RequestUri);
             chosenFiles.Clear();
             Busy = false;
