@@ -19,6 +19,9 @@ namespace WebEcs
         public string NewPasswordConfirmEditBox;
         public string SecurityResponse1EditBox;
         public string SecurityResponse2EditBox;
+        public string NewPasswordPrefix;
+        public string SecurityResponse1;
+        public string SecurityResponse2;
         public string UpdateButton;
         public string UploadLink;
         public string UploadEditboxName;

@@ -328,19 +328,19 @@ namespace WebEcs
             {
                 int passwordNumber = 0;
                 main.WriteCaptureFile("Determining new password to use", 0);
-                if (main.sPassword.ToLower().StartsWith("norrimex"))
+                if (main.sPassword.ToLower().StartsWith(main.webScript.NewPasswordPrefix.ToLower()))
                 {
-                    passwordNumber = int.Parse(main.sPassword.Substring(8, 1));
+                    passwordNumber = int.Parse(main.sPassword.Substring(main.webScript.NewPasswordPrefix.Length, 1));
                     passwordNumber++;
                     if (passwordNumber > 9)
                     {
                         passwordNumber = 1;
                     }
-                    main.sNewPassword = "norrimex" + passwordNumber;
+                    main.sNewPassword = main.webScript.NewPasswordPrefix + passwordNumber;
                 }
                 else
                 {
-                    main.sNewPassword = "norrimex1";
+                    main.sNewPassword = main.webScript.NewPasswordPrefix + "1";
                 }
                 main.WriteCaptureFile("New password determined", 0);
                 main.WriteCaptureFile("Setting the new password edit box '" + main.webScript.NewPasswordEditBox + "' with the new password", 0);
@@ -348,9 +348,9 @@ namespace WebEcs
                 main.WriteCaptureFile("Setting the new password confirmation edit box '" + main.webScript.NewPasswordConfirmEditBox + "' with the new password", 0);
                 main.webDriver.SetEditBoxValue(main.webScript.NewPasswordConfirmEditBox, main.sNewPassword);
                 main.WriteCaptureFile("Setting the first security response edit box '" + main.webScript.SecurityResponse1EditBox + "'", 0);
-                main.webDriver.SetEditBoxValue(main.webScript.SecurityResponse1EditBox, "norrimex");
+                main.webDriver.SetEditBoxValue(main.webScript.SecurityResponse1EditBox, main.webScript.SecurityResponse1);
                 main.WriteCaptureFile("Setting the second security response edit box '" + main.webScript.SecurityResponse2EditBox + "'", 0);
-                main.webDriver.SetEditBoxValue(main.webScript.SecurityResponse2EditBox, "1");
+                main.webDriver.SetEditBoxValue(main.webScript.SecurityResponse2EditBox, main.webScript.SecurityResponse2);
                 main.WriteCaptureFile("Clicking the update button '" + main.webScript.UpdateButton + "' to submit new password", 0);
                 main.webDriver.ClickButton(main.webScript.UpdateButton);
             }

@@ -71,6 +71,20 @@ public class WebEcsTests : IDisposable
         }
     }
 
+    // A copy of the program with its script file changed.
+    static string CopyProgram(Action<XElement> change)
+    {
+        string copy = NewFolder();
+        foreach (string file in Directory.GetFiles(Path.GetDirectoryName(Program)))
+        {
+            File.Copy(file, Path.Combine(copy, Path.GetFileName(file)));
+        }
+        XDocument script = XDocument.Load(Path.Combine(copy, "WebScript.xml"));
+        change(script.Root);
+        script.Save(Path.Combine(copy, "WebScript.xml"));
+        return Path.Combine(copy, "WebEcs.exe");
+    }
+
     [Fact]
     public void LogsInToTestingUrlAndProductionUrl()
     {
@@ -84,15 +98,7 @@ public class WebEcsTests : IDisposable
         Assert.Equal("", Read("WebEcsError.txt"));
 
         // Production mode goes to the script's Url: a copy of the program whose Url is this machine's site.
-        string copy = NewFolder();
-        foreach (string file in Directory.GetFiles(Path.GetDirectoryName(Program)))
-        {
-            File.Copy(file, Path.Combine(copy, Path.GetFileName(file)));
-        }
-        XDocument script = XDocument.Load(Path.Combine(copy, "WebScript.xml"));
-        script.Root.Element("Url").Value = script.Root.Element("TestingUrl").Value;
-        script.Save(Path.Combine(copy, "WebScript.xml"));
-        capture = Run("TransmitMode=D UserName=billing Password=secret RunMode=0", Path.Combine(copy, "WebEcs.exe"));
+        capture = Run("TransmitMode=D UserName=billing Password=secret RunMode=0", CopyProgram(script => script.Element("Url").Value = script.Element("TestingUrl").Value));
         Assert.Contains("Running in Production Mode", capture);
         Assert.Contains("Login was successful", capture);
     }
@@ -125,7 +131,7 @@ public class WebEcsTests : IDisposable
     [Fact]
     public void ChangesExpiredPasswordAndGoesOn()
     {
-        StartSite("old3 norrimex3 expired\nold9 norrimex9 expired\nother secret expired\n");
+        StartSite("old3 norrimex3 expired\nold9 norrimex9 expired\nother secret expired\noffice Vt7q2 expired\n");
         string capture = Run("TransmitMode=D UserName=old3 Password=norrimex3");
         Assert.Contains("old3 norrimex4\n", File.ReadAllText(Path.Combine(data, "accounts.txt")));
         Assert.Equal("PasswordChange=norrimex4\nFilesUploaded=0\nFilesDownloaded=0\n", Read("WebEcsStatus.txt"));
@@ -135,6 +141,11 @@ public class WebEcsTests : IDisposable
         Assert.StartsWith("PasswordChange=norrimex1\n", Read("WebEcsStatus.txt"));
         Run("TransmitMode=D UserName=other Password=secret");
         Assert.StartsWith("PasswordChange=norrimex1\n", Read("WebEcsStatus.txt"));
+
+        // The new password is made from the script's prefix, not one fixed in the program.
+        Run("TransmitMode=D UserName=office Password=Vt7q2", CopyProgram(script => script.SetElementValue("NewPasswordPrefix", "Vt7q")));
+        Assert.StartsWith("PasswordChange=Vt7q3\n", Read("WebEcsStatus.txt"));
+        Assert.Contains("office Vt7q3\n", File.ReadAllText(Path.Combine(data, "accounts.txt")));
 
         capture = Run("TransmitMode=D UserName=old3 Password=norrimex3 NewPassword=norrimex4");
         Assert.Contains("Setting the password edit box 'txtPassword' with the new password", capture);
