@@ -645,14 +645,14 @@ namespace WebEcs
                 access.WriteActivityFile("Attempting to download file '" + access.sViewerFileName + "'");
                 access.WriteCaptureFile("Attempting to download file '" + access.sViewerFileName + "'", 0);
                 dialog.AutomateDialogButton("WebViewer", "Download", 0x3f0800);
-                Thread.Sleep(0x7d0);
+                Thread.Sleep(2000);
                 AutoDialog.AutoFileDownload download = new AutoDialog.AutoFileDownload(access, access.webScript.DownloadDirectory, access.sViewerFileName, access.sViewerFileName);
                 if (download.FileDownloaded)
                 {
                     access.WriteActivityFile("ECS report file '" + access.sViewerFileName + "' downloaded");
                     access.iViewerFilesDownloaded++;
                     access.WriteCaptureFile(access.iViewerFilesDownloaded + " Files have now been downloaded", 0);
-                    Thread.Sleep(0x7d0);
+                    Thread.Sleep(2000);
                 }
             }
             dialog.AutomateDialogButton("WebViewer", "Exit", 0x7a0844);
@@ -698,7 +698,7 @@ namespace WebEcs
             webBrowser.Location = new Point(0, 0);
             webBrowser.MinimumSize = new Size(20, 20);
             webBrowser.Name = "webBrowser";
-            webBrowser.Size = new Size(0x337, 0x25a);
+            webBrowser.Size = new Size(823, 602);
             webBrowser.TabIndex = 0;
             uploadButton.BackgroundImageLayout = ImageLayout.None;
             uploadButton.Location = new Point(5, 5);
@@ -719,14 +719,14 @@ namespace WebEcs
             exitButton.BackgroundImageLayout = ImageLayout.None;
             exitButton.Location = new Point(20, 20);
             exitButton.Name = "exitButton";
-            exitButton.Size = new Size(0x19, 0x19);
+            exitButton.Size = new Size(25, 25);
             exitButton.TabIndex = 2;
             exitButton.Text = "Exit";
             exitButton.TextImageRelation = TextImageRelation.ImageBeforeText;
             exitButton.UseVisualStyleBackColor = true;
             AutoScaleDimensions = new SizeF(6f, 13f);
             AutoScaleMode = AutoScaleMode.Font;
-            ClientSize = new Size(0x337, 0x25a);
+            ClientSize = new Size(823, 602);
             Controls.Add(webBrowser);
             Controls.Add(uploadButton);
             Controls.Add(downloadButton);
