@@ -36,11 +36,6 @@ namespace WebEcs
         public int iViewerFilesDownloaded;
         public int iFilesDownloaded;
 
-        public WebDriver ieDriver
-        {
-            get { return webDriver; }
-        }
-
         [STAThread]
         public static void Main(string[] args)
         {

@@ -455,7 +455,7 @@ namespace WebEcs
                     sPostUploadFile = fileInfo.FullName;
                     main.WriteActivityFile("Attempting to upload file '" + sPostUploadFile + "'");
                     main.WriteCaptureFile("Attempting to upload file '" + sPostUploadFile + "'", 0);
-                    AutoDialog.AutoFileUpload upload = new AutoDialog.AutoFileUpload(main, main.ieDriver, sPostUploadFile);
+                    AutoDialog.AutoFileUpload upload = new AutoDialog.AutoFileUpload(main, main.webDriver, sPostUploadFile);
                     main.WriteCaptureFile("Setting edit box '" + main.webScript.UploadEditboxName + fileCount + "' with upload file '" + sPostUploadFile + "'", 0);
                     main.webDriver.ClickAndSetEditBox(main.webScript.UploadEditboxName + fileCount, sPostUploadFile);
                     upload.WaitForFileUpload(30);
