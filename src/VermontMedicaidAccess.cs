@@ -34,7 +34,6 @@ namespace WebEcs
         public string sViewerFileLink = "";
         public int iViewerFilesUploaded;
         public int iViewerFilesDownloaded;
-        public int iFilesDownloaded;
 
         [STAThread]
         public static void Main(string[] args)

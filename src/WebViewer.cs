@@ -623,7 +623,7 @@ namespace WebEcs
 
         public void DownloadFiles()
         {
-            main.iFilesDownloaded = 0;
+            main.iViewerFilesDownloaded = 0;
             main.WriteCaptureFile("Begin looping through file name links for downloading", 0);
             tAutoDownload.Start(main);
         }
