@@ -27,7 +27,7 @@ namespace WebEcs
         public bool bPasswordChanged;
         public string sDownloadFrom = "";
         public string sDownloadThru = "";
-        public ArrayList sDownloadDateRangeArray = new ArrayList();
+        public ArrayList alDownloadDateRange = new ArrayList();
         public ArrayList alFileTypes = new ArrayList();
         public Hashtable htViewerFileList = new Hashtable();
         public string sViewerFileName = "";

@@ -603,9 +603,9 @@ namespace WebEcs
                 if ((main.sDownloadFrom.Length > 0) && (main.sDownloadThru.Length > 0))
                 {
                     main.WriteCaptureFile("Date range given, looking for files within range", 0);
-                    main.sDownloadDateRangeArray = new ArrayList();
-                    main.GenerateDownloadDateRange(main.sDownloadFrom, main.sDownloadThru, main.sDownloadDateRangeArray, 5);
-                    main.webDriver.GetFileNamesAndLinksWithoutFilterByRange(main.alFileTypes, main.sDownloadDateRangeArray, main.webScript.ZipLabel, main.htViewerFileList);
+                    main.alDownloadDateRange = new ArrayList();
+                    main.GenerateDownloadDateRange(main.sDownloadFrom, main.sDownloadThru, main.alDownloadDateRange, 5);
+                    main.webDriver.GetFileNamesAndLinksWithoutFilterByRange(main.alFileTypes, main.alDownloadDateRange, main.webScript.ZipLabel, main.htViewerFileList);
                 }
                 else
                 {
