@@ -326,11 +326,10 @@ namespace WebEcs
         {
             try
             {
-                int passwordNumber = 0;
                 main.WriteCaptureFile("Determining new password to use", 0);
                 if (main.sPassword.ToLower().StartsWith(main.webScript.NewPasswordPrefix.ToLower()))
                 {
-                    passwordNumber = int.Parse(main.sPassword.Substring(main.webScript.NewPasswordPrefix.Length, 1));
+                    int passwordNumber = int.Parse(main.sPassword.Substring(main.webScript.NewPasswordPrefix.Length, 1));
                     passwordNumber++;
                     if (passwordNumber > 9)
                     {
@@ -491,17 +490,15 @@ namespace WebEcs
             {
                 if (main.webDriver.CheckPageForMessage("Uploaded successfully"))
                 {
-                    string trackingNumber = "";
-                    int offset = 0;
                     main.WriteCaptureFile("Retrieving tracking number", 0);
                     string pageText = main.webDriver.SearchPageForMessage("Tracking Number:");
-                    offset = pageText.IndexOf(main.webScript.TrackingString);
+                    int offset = pageText.IndexOf(main.webScript.TrackingString);
                     main.WriteCaptureFile("Tracking number offset '" + offset + "'", 0);
                     if (offset >= 0)
                     {
                         offset += main.webScript.TrackingString.Length;
                     }
-                    trackingNumber = pageText.Substring(offset, Convert.ToInt32(main.webScript.TrackingNumberLength)).Trim();
+                    string trackingNumber = pageText.Substring(offset, Convert.ToInt32(main.webScript.TrackingNumberLength)).Trim();
                     main.WriteCaptureFile("Tracking number retrieved is '" + trackingNumber + "'", 0);
                     main.WriteActivityFile("Tracking number is '" + trackingNumber + "'");
                     main.WriteStatusFile(main.WEB_ECS_TRACKING_NUMBER, trackingNumber);
